@@ -18,7 +18,7 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
         private int currentStateCounterDown;
         private int timeout = 4000;
         private readonly Ping pingSender = new Ping();
-        private readonly PingOptions pingOptions = new PingOptions(600, false);
+        private readonly PingOptions pingOptions = new PingOptions(255, false);
 
         private readonly Semaphore semaphoreObject = new Semaphore(1, 1);
         private readonly Semaphore semaphoreObjectToReping = new Semaphore(0, 1);
