@@ -53,7 +53,16 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
                 // worst case is 3 × (4000 ms + 1000 ms pause), about 15 s.
                 while (receivedStatus != PingerStatus.Up && currentStateCounterDown < checkStateCounter)
                 {
-                    pingSender.SendAsync(IpAddress, timeout, bufferToSend, pingOptions, assetToPing);
+                    try
+                    {
+                        pingSender.SendAsync(IpAddress, timeout, bufferToSend, pingOptions, assetToPing);
+                    }
+                    catch (Exception)
+                    {
+                        // A send that throws at once (e.g. after Dispose) gets no reply: the cycle ends Down.
+                        receivedStatus = PingerStatus.Down;
+                        break;
+                    }
 
                     // This semaphore starts at zero, so each attempt waits here until the
                     // completion callback releases it once.
@@ -65,10 +74,11 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
                 }
 
                 // Released before raising the event so a handler may start another cycle without
-                // blocking.
+                // blocking. The status is read first, as the next cycle resets it.
+                var status = receivedStatus;
                 semaphoreObject.Release();
 
-                StatusRetrieved?.Invoke(receivedStatus, assetToPing);
+                StatusRetrieved?.Invoke(status, assetToPing);
             });
         }
 

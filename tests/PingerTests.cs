@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Braroro.Elvovia.TC.Omnia.Adapters.Utils;
 using Xunit;
@@ -103,6 +104,31 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils.Tests
 
             Assert.Equal(PingerStatus.Up, NextReport().Item1);
             Assert.Equal(new[] { "Pinger: uid robot-4 with address  status Up - Actual Received: Success" }, LogLines());
+        }
+
+        [Fact]
+        public void CallersWaitingOnACycle_EachReportTheirOwnStatus()
+        {
+            var pinger = NewPinger("127.0.0.1", new Asset());
+            for (var i = 0; i < 10000; i++)
+            {
+                pinger.SendAsync();
+            }
+            for (var i = 0; i < 10000; i++)
+            {
+                Assert.Equal(PingerStatus.Up, NextReport().Item1);
+            }
+        }
+
+        [Fact]
+        public void SendThatThrows_ReportsDown_AndReleasesTheNextCycle()
+        {
+            var pinger = NewPinger("127.0.0.1", new Asset());
+            pinger.Dispose();
+            pinger.SendAsync();
+            Task.Run(pinger.SendAsync);
+            Assert.Equal(PingerStatus.Down, NextReport().Item1);
+            Assert.Equal(PingerStatus.Down, NextReport().Item1);
         }
     }
 }
