@@ -85,12 +85,11 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
         private void PingCompletedCallback(object sender, PingCompletedEventArgs e)
         {
             // UserState is the asset passed with each send.
-            if (!(e.UserState is Asset assetPingCompletedEvent))
+            if (!(e.UserState is Asset assetToPingCompletedEvent))
             {
                 throw new ArgumentException("Invalid User state");
             }
 
-            var assetToPingCompletedEvent = assetPingCompletedEvent;
             var ipAddress = assetToPingCompletedEvent.GetParameter<AssetParameter>("IP_ADDRESS")?.Value.ToString();
             // Assumed Up, then set to Down on cancellation, on error, or on any reply status other
             // than Success.
